@@ -1,0 +1,83 @@
+namespace Cam.Receiver
+{
+    using System;
+    using System.Net;
+    using System.Net.Sockets;
+    using System.Text;
+    using System.Threading;
+
+    public class Receiver
+    {
+        private Socket sender;
+        private Thread receiveThread;
+
+        public event Action<byte[]> dataReceived;
+
+        public void StartClient(string ip, int port)
+        {
+            IPAddress serverAddress = IPAddress.Parse(ip);
+            IPEndPoint endPoint = new IPEndPoint(serverAddress, port);
+            sender = new Socket(serverAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
+            sender.Connect(endPoint);
+            Console.WriteLine("Socket connected to {0}", sender.RemoteEndPoint.ToString());
+
+
+            receiveThread = new Thread(new ThreadStart(receiveData));
+            receiveThread.Start();
+        }
+
+        public void sendData(string data)
+        {
+            try
+            {
+                byte[] message = Encoding.ASCII.GetBytes(data);
+                sender.Send(message);
+                Console.WriteLine($"Message is send: {message}");
+            }
+            catch (Exception ex)
+            {
+                throw;
+            }
+
+        }
+
+        private void receiveData()
+        {
+            try
+            {
+
+                byte[] bytes = new byte[32768];
+
+                while (sender.Connected)
+                {
+                    Console.WriteLine("*Ready for receive data");
+     
+                    sender.Receive(bytes);
+                    
+                    Console.WriteLine($"*Byte length: {bytes.Length}");
+
+                    dataReceived(bytes);
+
+                    Thread.Sleep(1);
+                }
+
+                Console.WriteLine("Receiving data stoped");
+
+
+
+
+            }
+            catch (Exception ex)
+            {
+
+            }
+        }
+
+        public void Close()
+        {
+            sender.Shutdown(SocketShutdown.Both);
+            sender.Close();
+            receiveThread.Abort();
+        }
+    }
+}
