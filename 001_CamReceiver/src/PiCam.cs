@@ -126,7 +126,7 @@ namespace Cam.Receiver
         {
            try
             {
-                string value = "";
+                string value = framecount + ";" + shutterspeed;
                 socketclient.sendData(this.CreateMessageString("GetImages", value));
             }catch(Exception ex)
             {
@@ -230,11 +230,11 @@ namespace Cam.Receiver
                         break;
                     case "Roi":
                         Console.WriteLine("Command: " + command + " Value: " + value);
-                        string numbers = value.Trim(';');
-                        roi.X = numbers[0];
-                        roi.Y = numbers[1];
-                        roi.Width = numbers[2];
-                        roi.Height = numbers[3];
+                        string[] numbers = value.Trim(';').Split(';');
+                        roi.X = Convert.ToInt32(numbers[0]);
+                        roi.Y = Convert.ToInt32(numbers[1]);
+                        roi.Width = Convert.ToInt32(numbers[2]);
+                        roi.Height = Convert.ToInt32(numbers[3]);
                         GetInfoCommandWaitHandle.Set();
                         break;
                     case "Brightness":
@@ -246,6 +246,14 @@ namespace Cam.Receiver
                         Console.WriteLine("Command: " + command + " Value: " + value);
                         contrast = string.IsNullOrEmpty(value) ? 0 : Convert.ToInt32(value);
                         GetInfoCommandWaitHandle.Set();
+                        break;
+                    case "LogFile":
+                        Console.WriteLine("Command: " + command);
+                        byte[] log = Encoding.Default.GetBytes(value);
+                        using (file = new FileStream("PiCam.log", FileMode.Create))
+                        {
+                            file.Write(log, 0, log.Length);
+                        }
                         break;
 
                     default:

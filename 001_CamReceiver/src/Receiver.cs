@@ -52,11 +52,13 @@ namespace Cam.Receiver
                 {
                     Console.WriteLine("*Ready for receive data");
      
-                    sender.Receive(bytes);
+                    int received = sender.Receive(bytes);
                     
-                    Console.WriteLine($"*Byte length: {bytes.Length}");
+                    Console.WriteLine($"*Byte length: {received}");
 
-                    dataReceived(bytes);
+                    byte[] data = new byte[received];
+                    Array.Copy(bytes, data, received);
+                    dataReceived(data);
 
                     Thread.Sleep(1);
                 }
