@@ -139,6 +139,29 @@ namespace Tests
         }
 
         [Fact]
+        public void ReceiverStopsAndClosesWhenTheCameraClosesTheConnection()
+        {
+            TcpListener listener = PiCamServer.Program.Listen(0);
+            Receiver receiver = new Receiver();
+            List<int> lengths = new List<int>();
+            receiver.dataReceived += (data) => lengths.Add(data.Length);
+
+            receiver.StartClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port);
+            using (Socket camera = listener.AcceptSocket())
+            {
+                camera.Send(new byte[] { 1, 2, 3 });
+            }
+            Thread.Sleep(500);
+
+            Assert.Equal(new[] { 3 }, lengths);
+            // Sending to the closed camera resets the connection; closing still succeeds after that.
+            receiver.sendData("a");
+            Thread.Sleep(100);
+            Assert.ThrowsAny<SocketException>(() => receiver.sendData("a"));
+            receiver.Close();
+        }
+
+        [Fact]
         public void ProgramSavesMarkedPicturesAndCutRegions()
         {
             int port = StartServer(PictureFolder());

@@ -25,9 +25,12 @@ namespace Tests
         public void RatesBrightnessAndSharpnessInInputOrder()
         {
             Color grey = Color.FromArgb(100, 100, 100);
-            Sharpness sharpness = new Sharpness(new Image[] { Picture(grey, grey), Picture(Color.Black, Color.White) });
+            // A white photo of 8.8 megapixels sums its brightness past what an int holds.
+            Bitmap photo = new Bitmap(4000, 2200, PixelFormat.Format32bppArgb);
+            Graphics.FromImage(photo).Clear(Color.White);
+            Sharpness sharpness = new Sharpness(new Image[] { Picture(grey, grey), Picture(Color.Black, Color.White), photo });
 
-            Assert.Equal(new[] { 100, 127 }, sharpness.AverageLight);
+            Assert.Equal(new[] { 100, 127, 255 }, sharpness.AverageLight);
             Assert.Equal(0, sharpness.SharpnessValue[0]);
             Assert.True(sharpness.SharpnessValue[1] > 0);
         }

@@ -267,7 +267,8 @@ namespace Cam.Receiver
             }
             catch (Exception ex)
             {
-
+                TotalString = string.Empty;
+                ErrorOccured?.Invoke(ex.Message);
             }
             
         }
@@ -325,11 +326,10 @@ namespace Cam.Receiver
             {
                 // Convert Base64 String to byte[]
                 byte[] imageBytes = Convert.FromBase64String(base64String);
-                using (MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length))
-                {
-                    // Convert byte[] to Image
-                    return Image.FromStream(ms, true);
-                }
+                // The stream is left open: the image reads from it for as long as it lives.
+                MemoryStream ms = new MemoryStream(imageBytes, 0, imageBytes.Length);
+                // Convert byte[] to Image
+                return Image.FromStream(ms, true);
             }
             catch(Exception ex)
             {

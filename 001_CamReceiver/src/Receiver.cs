@@ -17,6 +17,7 @@ namespace Cam.Receiver
         {
             IPAddress serverAddress = IPAddress.Parse(ip);
             IPEndPoint endPoint = new IPEndPoint(serverAddress, port);
+            sender?.Close();
             sender = new Socket(serverAddress.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             sender.Connect(endPoint);
             Console.WriteLine("Socket connected to {0}", sender.RemoteEndPoint.ToString());
@@ -53,6 +54,8 @@ namespace Cam.Receiver
                     Console.WriteLine("*Ready for receive data");
      
                     int received = sender.Receive(bytes);
+                    if (received == 0)
+                        break;
                     
                     Console.WriteLine($"*Byte length: {received}");
 
@@ -71,13 +74,14 @@ namespace Cam.Receiver
             }
             catch (Exception ex)
             {
-
+                Console.WriteLine("Receiving data stoped: " + ex.Message);
             }
         }
 
         public void Close()
         {
-            sender.Shutdown(SocketShutdown.Both);
+            if (sender.Connected)
+                sender.Shutdown(SocketShutdown.Both);
             sender.Close();
             receiveThread.Abort();
         }

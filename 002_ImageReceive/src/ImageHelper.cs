@@ -20,6 +20,7 @@ namespace ImageReceive
                 // Draw rectangle
                 graphics.DrawRectangle(pen, rectangle);
             }
+            pen.Dispose();
 
             return image;
         }
@@ -39,6 +40,7 @@ namespace ImageReceive
             // The grown rectangle must lie inside the image, so a region closer than 10 pixels to
             // an edge cannot be cut.
             Bitmap cloneBitmap = bmp.Clone(rect, bmp.PixelFormat);
+            bmp.Dispose();
 
             return (Image)cloneBitmap;
         }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Imaging;
+using System.Linq;
 using System.Threading;
 using Cam.Receiver;
 
@@ -126,6 +127,10 @@ namespace ImageReceive
                     helper.DrawRectangleInImage(images[i], helper.rectangle).Save($"image{i + 1}.png", ImageFormat.Png);
                 }
                 Console.WriteLine("Sharpness of the regions: " + string.Join(", ", sharpness.SharpnessCounter(cuts)));
+                foreach (Image image in images.Concat(cuts))
+                {
+                    image.Dispose();
+                }
             }
             catch (Exception ex)
             {

@@ -35,7 +35,7 @@ namespace ImageReceive
                 // The grey copy is 5 larger in each direction than the picture; only the first
                 // Height by Width cells are filled.
                 Image2D = new int[image.Height + 5, image.Width + 5];
-                int sum = 0;
+                long sum = 0;
                 Bitmap bmp = new Bitmap(image);
                 byte[] array = Array1DFromBitmap(bmp);
 
@@ -77,6 +77,7 @@ namespace ImageReceive
                 // The divisor is close to the interior pixel count: for 100 by 50 it is 5000 - 300
                 // = 4700.
                 SharpnessValue.Add((int)(result / ((bmp.Height * bmp.Width) - (2 * (bmp.Height + bmp.Width)))));
+                bmp.Dispose();
             }
         }
 
@@ -135,7 +136,9 @@ namespace ImageReceive
                 }
             }
 
-            return (int)(result / ((bmp.Height * bmp.Width) - (2 * (bmp.Height + bmp.Width))));
+            int sharpness = (int)(result / ((bmp.Height * bmp.Width) - (2 * (bmp.Height + bmp.Width))));
+            bmp.Dispose();
+            return sharpness;
         }
 
         public IList<int> SharpnessCounter(IList<Image> images)
