@@ -12,7 +12,7 @@ namespace Cam.Receiver
         string TotalString = string.Empty;
         private Receiver socketclient;
         
-        private Thread initThreat;
+        private Thread initThread;
 
         private bool connected;
 
@@ -32,10 +32,10 @@ namespace Cam.Receiver
             try{
                 socketclient = new Receiver();
                 Console.WriteLine("PiCam: Start init socket");
-                initThreat = new Thread(new ThreadStart(this.InitLoop));
+                initThread = new Thread(new ThreadStart(this.InitLoop));
 
-                initThreat.IsBackground = true;
-                initThreat.Start();
+                initThread.IsBackground = true;
+                initThread.Start();
                 socketclient.dataReceived += ReceivedData;
                 GetInfoCommandWaitHandle = new EventWaitHandle(false, EventResetMode.AutoReset);
 
