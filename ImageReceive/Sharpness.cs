@@ -39,7 +39,7 @@ namespace ImageReceive
                 Bitmap bmp = new Bitmap(image);
                 byte[] array = Array1DFromBitmap(bmp);
 
-                int index1 = 0;
+                int index = 0;
                 // Stepping 4 bytes per pixel with no row padding expects a 32-bit pixel format,
                 // where stride equals width times 4.
                 for (int i = 0; i < bmp.Height; i++)
@@ -49,10 +49,10 @@ namespace ImageReceive
                     {
                         // The first three bytes of a 32-bit pixel are the colour channels, and the
                         // fourth, skipped here, is alpha.
-                        int average = (array[index1] + array[index1 + 1] + array[index1 + 2]) / 3;
+                        int average = (array[index] + array[index + 1] + array[index + 2]) / 3;
                         Image2D[i, j] = average;
                         sum = sum + average;
-                        index1 = index1 + 4;
+                        index = index + 4;
                     }
                 }
                 AverageLight.Add((int)((sum * 1.0) / (bmp.Height * bmp.Width)));
@@ -64,12 +64,11 @@ namespace ImageReceive
                 {
                     for (int j = 1; j < bmp.Width - 1; j++)
                     {
-                        // t0 is the vertical Sobel gradient and t1 the horizontal one.
-                        int t0 = Image2D[i + 1, j - 1] + (2 * Image2D[i + 1, j]) + Image2D[i + 1, j + 1]
+                        int verticalGradient = Image2D[i + 1, j - 1] + (2 * Image2D[i + 1, j]) + Image2D[i + 1, j + 1]
                                  - Image2D[i - 1, j - 1] - (2 * Image2D[i - 1, j]) - Image2D[i - 1, j + 1];
-                        int t1 = Image2D[i - 1, j - 1] + (2 * Image2D[i, j - 1]) + Image2D[i + 1, j - 1]
+                        int horizontalGradient = Image2D[i - 1, j - 1] + (2 * Image2D[i, j - 1]) + Image2D[i + 1, j - 1]
                                  - Image2D[i - 1, j + 1] - (2 * Image2D[i, j + 1]) - Image2D[i + 1, j + 1];
-                        double dist = Math.Sqrt((t0 * t0 + t1 * t1) * 1.0);
+                        double dist = Math.Sqrt(verticalGradient * verticalGradient + horizontalGradient * horizontalGradient);
 
                         result = result + dist;
                     }
@@ -127,11 +126,11 @@ namespace ImageReceive
             {
                 for (int j = 1; j < bmp.Width - 1; j++)
                 {
-                    int t0 = Image2D[i + 1, j - 1] + (2 * Image2D[i + 1, j]) + Image2D[i + 1, j + 1]
+                    int verticalGradient = Image2D[i + 1, j - 1] + (2 * Image2D[i + 1, j]) + Image2D[i + 1, j + 1]
                              - Image2D[i - 1, j - 1] - (2 * Image2D[i - 1, j]) - Image2D[i - 1, j + 1];
-                    int t1 = Image2D[i - 1, j - 1] + (2 * Image2D[i, j - 1]) + Image2D[i + 1, j - 1]
+                    int horizontalGradient = Image2D[i - 1, j - 1] + (2 * Image2D[i, j - 1]) + Image2D[i + 1, j - 1]
                              - Image2D[i - 1, j + 1] - (2 * Image2D[i, j + 1]) - Image2D[i + 1, j + 1];
-                    double dist = Math.Sqrt((t0 * t0 + t1 * t1) * 1.0);
+                    double dist = Math.Sqrt(verticalGradient * verticalGradient + horizontalGradient * horizontalGradient);
                     result = result + dist;
                 }
             }
