@@ -201,8 +201,7 @@ namespace Cam.Receiver
                 Console.WriteLine($"Size total: {TotalString.Length}");
 
 
-                string value = "";
-                string command = GetCommandAndValueFromString(TotalString, out value);
+                string command = GetCommandAndValueFromString(TotalString, out string value);
                 switch (command)
                 {
                     case "Gain":
@@ -286,8 +285,7 @@ namespace Cam.Receiver
                {
                     //Identified if received MessageCmd
 
-                    string message;
-                    message = data.Substring(startIndex + "<Message>".Length, endIndex - (startIndex + "<Message>".Length));
+                    string message = data.Substring(startIndex + "<Message>".Length, endIndex - (startIndex + "<Message>".Length));
                     Console.WriteLine("Message found");
 
                     int startCommandIndex = message.IndexOf("<Command>");

@@ -42,7 +42,7 @@ namespace ImageReceive
             Bitmap cloneBitmap = bmp.Clone(rect, bmp.PixelFormat);
             bmp.Dispose();
 
-            return (Image)cloneBitmap;
+            return cloneBitmap;
         }
     }
 }
